@@ -32,7 +32,8 @@ namespace TimeSyncClassLibrary
             transmitTimestamp = new byte[8];
             Array.Copy(packet, 40, transmitTimestamp, 0, 8);
             Args.SetBuffer(packet, 0, packet.Length);
-            Socket.SendAsync(Args);
+            if (!Socket.SendAsync(Args))
+                Operation_Completed(Socket, Args);
         }
         private static void WriteTimestampAtOffset(byte[] packet, int offset, DateTime time)
         {
@@ -65,7 +66,8 @@ namespace TimeSyncClassLibrary
         }
         void ReceiveResponse()
         {
-            Socket.ReceiveAsync(Args);
+            if (!Socket.ReceiveAsync(Args))
+                Operation_Completed(Socket, Args);
         }
         DateTime ReadTimestampAtOffset(byte[] response, byte offset)
         {
@@ -127,7 +129,8 @@ namespace TimeSyncClassLibrary
         public void GetNetworkTimeAsync()
         {
             Socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            Socket.ConnectAsync(Args);
+            if (!Socket.ConnectAsync(Args))
+                Operation_Completed(Socket, Args);
         }
         void OnCompleted(DateTime value)
         {
