@@ -193,7 +193,7 @@ namespace TimeSyncClassLibrary
             };
 
             client.GetNetworkTimeAsync();
-            completed.WaitOne();
+            completed.WaitOne(TimeSpan.FromSeconds(5));
             return result;
         }
     }

@@ -67,6 +67,16 @@ public class TimeSyncTests
 
             Assert.InRange(await GetInternetTime("127.0.0.3"), known.AddSeconds(-1), known.AddSeconds(1));
             await answer;
+
+            // only an invalid reply arrives: the request gives up and fails
+            answer = Task.Run(() =>
+            {
+                IPEndPoint client = null;
+                byte[] request = server.Receive(ref client);
+                server.Send(request, request.Length, client);
+            });
+            Assert.Equal(default(DateTime), await GetInternetTime("127.0.0.3"));
+            await answer;
         }
     }
 
