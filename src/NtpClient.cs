@@ -24,7 +24,6 @@ namespace TimeSyncClassLibrary
         void SendRequest()
         {
             byte[] packet = new byte[48];
-            Array.Clear(packet, 0, packet.Length);
             // LI = 0, VN = 3, Mode = 3 (client) - refer to RFC 2030
             packet[0] = 0x1B;
             t0 = DateTime.UtcNow;
@@ -180,7 +179,6 @@ namespace TimeSyncClassLibrary
 
             // make an internet time request  
             var completed = new System.Threading.AutoResetEvent(false);
-            completed.Reset();
             var client = new NtpClient(server);
             client.Completed += (o, e) =>
             {
