@@ -80,11 +80,7 @@ namespace TimeSyncClassLibrary
 
             ulong milliseconds = (intPart * 1000 + (fractPart * 1000) / 0x100000000L);
 
-            TimeSpan timeSpan = TimeSpan.FromTicks((long)milliseconds * TimeSpan.TicksPerMillisecond);
-            DateTime time = new DateTime(1900, 1, 1);
-            time += timeSpan;
-
-            return time;
+            return new DateTime(1900, 1, 1).AddTicks((long)milliseconds * TimeSpan.TicksPerMillisecond);
         }
         void ReadAndClose()
         {
