@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace TimeSyncClassLibrary
 {
     [ComImport]
-    [System.Runtime.InteropServices.InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [Guid("A8D0E3C4-9BD3-4484-BA7B-A323CBBCB806")]
     public interface ITimeSync
     {
